@@ -194,24 +194,32 @@ namespace Update
                 this.UpdateProgress.Maximum = response.ContentLength;
                 ThreadPool.QueueUserWorkItem(delegate(object obj)
                 {                    
-
-                    System.IO.Stream st = response.GetResponseStream();
-                    System.IO.Stream so = new System.IO.FileStream(path, System.IO.FileMode.Create);
-                    byte[] by = new byte[1024];
-                    long con = 0;
-                    
-                    int osize = st.Read(by, 0, (int)by.Length);
-                    while (osize > 0)
+                    try
                     {
-                        so.Write(by, 0, osize);
-                        con = con + osize;                       
-                        this.Dispatcher.Invoke(new ProgressBarSetter(SetProgressBar), con);                       
-                        osize = st.Read(by, 0, (int)by.Length);
+                        using (System.IO.Stream st = response.GetResponseStream())
+                        using (System.IO.Stream so = new System.IO.FileStream(path, System.IO.FileMode.Create))
+                        {
+                            byte[] by = new byte[1024];
+                            long con = 0;
 
+                            int osize = st.Read(by, 0, (int)by.Length);
+                            while (osize > 0)
+                            {
+                                so.Write(by, 0, osize);
+                                con = con + osize;
+                                this.Dispatcher.Invoke(new ProgressBarSetter(SetProgressBar), con);
+                                osize = st.Read(by, 0, (int)by.Length);
+
+                            }
+                            st.Close();
+                            so.Close();
+                        }
+                        UzipFile(path);
                     }
-                    st.Close();
-                    so.Close();
-                    UzipFile(path);
+                    catch
+                    {
+                        ShowLauncher();
+                    }
                 }, null);
             }
             catch
@@ -268,7 +276,7 @@ namespace Update
                             CopyDirectory(zipedPath, getRootPath());
                             Directory.Delete(zipedPath,true);
                         }
-
+                        _xmlRoot.SetAttribute("LauncherVersion", _serverVersion);
 
                     }
                     File.Delete(realFile);
@@ -279,7 +287,6 @@ namespace Update
                    
 
                 }
-                _xmlRoot.SetAttribute("LauncherVersion", _serverVersion);
                 ShowLauncher();
             }, null);
         }
@@ -396,6 +403,7 @@ namespace Update
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
         public static string decodeServerInfo(string str)
