@@ -25,7 +25,7 @@ namespace Update
         const string _url_modInfo = "http://client.updates.example/GamePC/79/Windows/Launcher1.json";
         const string _defaultVersion = "1.5";
 
-        private int _retryModTims = 0;
+        private int _retryModTimes = 0;
         private XmlDocument _xmlDoc;
         private XmlElement _xmlRoot;
         private string _localVersion;
@@ -164,8 +164,8 @@ namespace Update
             }
             catch
             {
-                if(_retryModTims == 0){
-                    _retryModTims++;
+                if(_retryModTimes == 0){
+                    _retryModTimes++;
                     RequestModelList();
                 }else
                 {
@@ -183,12 +183,12 @@ namespace Update
             }
             
             System.Net.WebResponse response = null;            
-            WebRequest wUrl =  WebRequest.Create(url);
-            wUrl.Timeout = 5000;
+            WebRequest request =  WebRequest.Create(url);
+            request.Timeout = 5000;
             
             try
             {
-                response = wUrl.GetResponse();
+                response = request.GetResponse();
                 if (response == null) return;
                 this.UpdateProgress.Value = 0;
                 this.UpdateProgress.Maximum = response.ContentLength;
@@ -264,10 +264,10 @@ namespace Update
                     if (Directory.Exists(zipedPath))
                         Directory.Delete(zipedPath, true);
                     Directory.CreateDirectory(zipedPath);
-                    bool sucess =  UNZipFile(realFile, zipedPath);
+                    bool success =  UNZipFile(realFile, zipedPath);
                     Console.WriteLine("解压完成");
 
-                    if (sucess)
+                    if (success)
                     {
 
                         //覆盖到当前目录
@@ -349,12 +349,12 @@ namespace Update
             var path = getRootPath();
             return path+ @"tmp\";
         }
-        public static bool UNZipFile(String FileToZip, String ZipedFile)
+        public static bool UNZipFile(String zipFile, String targetDir)
         {
             try
             {
                 FastZip fastObj = new FastZip();
-                fastObj.ExtractZip(FileToZip, ZipedFile, "");
+                fastObj.ExtractZip(zipFile, targetDir, "");
                 return true;
             }
             catch
