@@ -202,13 +202,13 @@ namespace Update
                             byte[] by = new byte[1024];
                             long con = 0;
 
-                            int osize = st.Read(by, 0, (int)by.Length);
+                            int osize = st.Read(by, 0, by.Length);
                             while (osize > 0)
                             {
                                 so.Write(by, 0, osize);
                                 con = con + osize;
                                 this.Dispatcher.Invoke(new ProgressBarSetter(SetProgressBar), con);
-                                osize = st.Read(by, 0, (int)by.Length);
+                                osize = st.Read(by, 0, by.Length);
 
                             }
                             st.Close();
@@ -334,20 +334,16 @@ namespace Update
 
 
         public static string getUserDataPath() {
-            var rootPath = getRootPath();
-            var fileName = @"UserData.xml";
-            return rootPath + fileName;
+            return getRootPath() + @"UserData.xml";
         }
 
 
         public static string getRootPath()
         {
-            var path = AppDomain.CurrentDomain.BaseDirectory;
-            return path;
+            return AppDomain.CurrentDomain.BaseDirectory;
         }
         public static string getTmpPath() {
-            var path = getRootPath();
-            return path+ @"tmp\";
+            return getRootPath() + @"tmp\";
         }
         public static bool UNZipFile(String zipFile, String targetDir)
         {
@@ -491,7 +487,7 @@ namespace Update
                 string fileName= UpdateWindow.getRootPath() +  @"log.txt";
 				if (File.Exists(fileName))
 				{
-					fileStream=new FileStream(fileName,FileMode.Append,FileAccess.Write);;
+					fileStream=new FileStream(fileName,FileMode.Append,FileAccess.Write);
 				}
 				else
 				{
